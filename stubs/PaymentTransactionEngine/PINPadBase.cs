@@ -166,12 +166,12 @@ namespace TELNOVO.PaymentTransactionEngine
         }
 
         /// <summary>
-        /// True when the key's expiry date (YYMMDD) is before today, or cannot be read.
+        /// True when the key's expiry date (YYMMDD, in this century) is before today, or cannot be read.
         /// </summary>
         protected static bool IsCapkExpired(string expiryDate)
         {
             DateTime expiry;
-            if (!DateTime.TryParseExact(expiryDate, "yyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiry))
+            if (!DateTime.TryParseExact("20" + expiryDate, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiry))
                 return true;
             return expiry < DateTime.Today;
         }
