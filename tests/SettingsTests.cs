@@ -26,19 +26,4 @@ namespace ModularityMP3.Tests
             Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.LOAD_PINPAD_DRIVER_ERROR), error.Message);
         }
     }
-
-    internal static class TestFolder
-    {
-        /// <summary>
-        /// A new drivers folder holding the shipped settings file, made the engine's DriversFolder.
-        /// </summary>
-        internal static string WithSettings()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "mp3-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModularityMP3.xml"), Path.Combine(folder, "ModularityMP3.xml"));
-            PTxCoreProperties.DriversFolder = folder;
-            return folder;
-        }
-    }
 }
