@@ -32,13 +32,14 @@ namespace TELNOVO.PaymentTransactionEngine
 
     public class PTxCoreException : Exception
     {
-        public string ExceptionType { get; private set; }
-
         public PTxCoreException(string message) : base(message) { }
 
+        /// <summary>
+        /// Names the type of the exception that caused this one as its source.
+        /// </summary>
         public PTxCoreException(string message, string exceptionType) : base(message)
         {
-            ExceptionType = exceptionType;
+            Source = exceptionType;
         }
     }
 
