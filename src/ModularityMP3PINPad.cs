@@ -1207,8 +1207,10 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 contactFlags[3] |= 0x10;
             
 			string terminalDecision = "TC";
-			if (_tagsObj.GetIntValue(TagsObject.Element.PinTryCount) == 0 || _tagsObj.GetBoolValue(TagsObject.Element.EmvForceOnline))
+			if (_tagsObj.GetIntValue(TagsObject.Element.PinTryCount) == 0)
 				terminalDecision = "AAC";
+			else if (_tagsObj.GetBoolValue(TagsObject.Element.EmvForceOnline))
+				terminalDecision = "ARQC";
 			
 			if (!Mp3DoTransaction(terminalDecision, B2Utilities.HexArrayToString(contactFlags, 0, contactFlags.Length)))
 				return false;

@@ -72,15 +72,17 @@ namespace ModularityMP3.Tests
         }
 
         [Theory]
-        [InlineData("TC", 3, true)]
-        [InlineData("AAC", 3, true)]
-        [InlineData("ARQC", 0, true)] // no PIN tries left: the terminal declines
-        [InlineData("ARQC", 3, false)]
-        public void EmvExecuteEndsTheTransactionUnlessTheCardGoesOnline(string cryptogram, int pinTryCount, bool ended)
+        [InlineData("TC", 3, false, true)]
+        [InlineData("AAC", 3, false, true)]
+        [InlineData("ARQC", 0, false, true)] // no PIN tries left: the terminal declines
+        [InlineData("ARQC", 3, false, false)]
+        [InlineData("ARQC", 3, true, false)] // forced online: the terminal asks for an online cryptogram
+        public void EmvExecuteEndsTheTransactionUnlessTheCardGoesOnline(string cryptogram, int pinTryCount, bool forceOnline, bool ended)
         {
             using (var session = PadSession.WithCard("'entry':'insert','cryptogram':'" + cryptogram + "'"))
             {
                 session.Tags.SetIntValue(TagsObject.Element.PinTryCount, pinTryCount);
+                session.Tags.SetStringValue(TagsObject.Element.EmvForceOnline, forceOnline.ToString());
                 Assert.True(session.Driver.GetSwipeOrInsert());
                 Assert.True(session.Driver.EmvStart());
                 Assert.True(session.Driver.EmvExecute());
