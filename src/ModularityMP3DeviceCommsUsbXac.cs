@@ -310,6 +310,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
         /// </summary>
         private Win32UsbXac _win32UsbXac;
 
+        /// <summary>
+        /// True from the start of a read until it brings data or fails; one read at a time uses
+        /// the shared _receiveBuffer.
+        /// </summary>
+        private bool _readPending;
+
         #region Constructors / Destructors
 
         public ModularityMP3DeviceCommsUsbXac()
@@ -379,15 +385,21 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             // starts none, leaving only the system timeout in WaitAny.
             StopReceiveTimer();
             if (timeout > 0) StartReceiveTimer(timeout);
-            // Clearing before the read keeps _receiveBufferLength at zero until the callback sets
-            // it.
-            ClearBuffer();
+            // A read still pending from a call that timed out or was cancelled serves this call,
+            // so no second read shares _receiveBuffer with it.
+            if (!_readPending)
+            {
+                // Clearing before the read keeps _receiveBufferLength at zero until the callback sets
+                // it.
+                ClearBuffer();
+                _readPending = true;
 
-            // Asks for up to 4096 bytes into the shared _receiveBuffer, which must be at least
-            // that long; the callback runs when the read completes, with however many bytes the
-            // device delivered.
-            _win32UsbXac.XacStream.BeginRead(_receiveBuffer, 0,
-                    4096, StreamReceiveDataListener, _receiveBuffer);
+                // Asks for up to 4096 bytes into the shared _receiveBuffer, which must be at least
+                // that long; the callback runs when the read completes, with however many bytes the
+                // device delivered.
+                _win32UsbXac.XacStream.BeginRead(_receiveBuffer, 0,
+                        4096, StreamReceiveDataListener, _receiveBuffer);
+            }
 
             // The case labels depend on each EventIndex value matching that event's position in
             // _deviceCommEvents; every branch stops the receive timer before leaving.
@@ -433,9 +445,10 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
         }
 
         /// <summary>
-        /// Runs when the read completes; a read returning zero bytes signals nothing, so Receive
-        /// keeps waiting for a timeout or cancel. A failure is stored in _storedException before
-        /// its event is set, so Receive can wrap it.
+        /// Runs when the read completes; a read returning zero bytes (the device's 300 ms read
+        /// timeout) signals nothing and is issued again, so Receive keeps waiting for data, a
+        /// timeout or cancel. A failure is stored in _storedException before its event is set, so
+        /// Receive can wrap it.
         /// </summary>
         private void StreamReceiveDataListener(IAsyncResult iar)
         {
@@ -446,11 +459,18 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 _receiveBufferLength = _win32UsbXac.XacStream.EndRead(iar);
                 if (_receiveBufferLength > 0)
                 {
+                    _readPending = false;
                     _deviceCommEvents[(int)EventIndex.ReceiveData].Set();
+                }
+                else
+                {
+                    _win32UsbXac.XacStream.BeginRead(_receiveBuffer, 0,
+                            4096, StreamReceiveDataListener, _receiveBuffer);
                 }
             }
             catch (Exception e)
             {
+                _readPending = false;
                 _storedException = new PTxCoreException("StreamReceiveDataListener Exception", e.GetType().Name);
                 _deviceCommEvents[(int)EventIndex.Exception].Set();
             }
