@@ -258,7 +258,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                   Win32Kernel32Dll_NativeMethods.OVERLAPPED,
                   new SafeFileHandle(IntPtr.Zero, true));
 
-                if (_xacHandle == null) return false;
+                if (_xacHandle.IsInvalid) return false;
 
                 // isAsync true matches the overlapped flag given to CreateFile, so BeginRead in
                 // Receive runs as overlapped I/O; 4096 is the stream's internal buffer size.
