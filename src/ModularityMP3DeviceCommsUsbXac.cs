@@ -85,6 +85,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                    int deviceInterfaceDetailDataSize,
                    ref int requiredSize,
                    IntPtr deviceInfoData);
+
+                [DllImportAttribute("setupapi.dll", SetLastError = true)]
+                internal static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
             }
 
             // kernel32.dll
@@ -173,8 +176,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             }
             public void Dispose()
             {
-                if (_xacHandle != null) _xacHandle.Dispose();
                 if (XacStream != null) XacStream.Dispose();
+                if (_xacHandle != null) _xacHandle.Dispose();
             }
             #endregion
 
@@ -211,7 +214,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 
                 // No present interface of this class, meaning no pad attached, ends the open here
                 // with false.
-                if (!success) return success;
+                if (!success)
+                {
+                    Win32SetupApiDll_NativeMethods.SetupDiDestroyDeviceInfoList(gClassDevs);
+                    return success;
+                }
 
                 // First call to retrieve the pficlData->DevicePath size
                 Win32SetupApiDll_NativeMethods.SetupDiGetDeviceInterfaceDetail(
@@ -241,13 +248,20 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         ref requiredSize,
                         IntPtr.Zero);
 
-                if (!success) return success;
+                if (!success)
+                {
+                    Marshal.FreeHGlobal(detailDataBuffer);
+                    Win32SetupApiDll_NativeMethods.SetupDiDestroyDeviceInfoList(gClassDevs);
+                    return success;
+                }
                 // Find the DevicePath
                 IntPtr pDevicePath = new IntPtr((Int64)detailDataBuffer + 4);
 
                 // The device path begins right after the 4-byte cbSize field, at offset 4 of the
                 // buffer, and ends at its null terminator.
                 string devicePath = Marshal.PtrToStringAuto(pDevicePath);
+                Marshal.FreeHGlobal(detailDataBuffer);
+                Win32SetupApiDll_NativeMethods.SetupDiDestroyDeviceInfoList(gClassDevs);
                 // Opens the device path for read and write with overlapped I/O, letting other
                 // opens share read and write access.
                 _xacHandle = Win32Kernel32Dll_NativeMethods.CreateFile(devicePath,
@@ -280,26 +294,26 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 int bytesReturned;
                 bool okXAC2 = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
                     ioctlCode, inBuffer, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
-                if (!okXAC2) return okXAC2;
+                if (!okXAC2) { Close(); return okXAC2; }
 
                 // Set read timeout to 300ms
                 ioctlCode = IOCTL_XAC_SET_TIMEOUT;
                 byte[] ctlCode2Buf = BitConverter.GetBytes(300);
                 okXAC2 = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
                     ioctlCode, ctlCode2Buf, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
-                if(!okXAC2)return okXAC2;
+                if (!okXAC2) { Close(); return okXAC2; }
 
                 return true;
             }
 
             /// <summary>
-            /// Closes the handle and then the stream; a later Open assigns a fresh handle and
-            /// stream, so the object can be reopened.
+            /// Closes the stream, which flushes what it holds, and then the handle; a later Open
+            /// assigns a fresh handle and stream, so the object can be reopened.
             /// </summary>
             public void Close()
             {
-                if (_xacHandle != null) _xacHandle.Close();
                 if (XacStream != null) XacStream.Close();
+                if (_xacHandle != null) _xacHandle.Close();
             }
 
             #endregion
