@@ -664,6 +664,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 else if (status.LastError != GetStatusInfo.ErrorCode.mp3Error_None)
                 {
                     _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_READ_ERROR);
+                    StopPromptTimer();
+                    Mp3CancelTransaction();
+                    Mp3ClearScreen();
                     return false;
                 }
                 else if (status.Terminal != GetStatusInfo.TerminalStatus.prompt)
@@ -1051,13 +1054,6 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 }
                 else if (status.LastError == GetStatusInfo.ErrorCode.mp3Error_Chip)
                 {
-                    Mp3Beep();
-                    Mp3DisplayMessage(new string[] { 
-						Message.GetPINPadText(Message.PINPadMessageID.CardReadError, _cardHolderLanguage),
-						Message.GetPINPadText(Message.PINPadMessageID.PleaseSwipeCard, _cardHolderLanguage)
-					});
-                    PINPadBase.Sleep(2000);
-
                     _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, 0);
                     if (PTxCore.IsTechnicalFallbackAllowed(_tagsObj, _configObj))
                     {
@@ -1111,7 +1107,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 {
                     Mp3Beep();
                     Mp3DisplayMessage(new string[] { 
-						Message.GetPINPadText(Message.PINPadMessageID.OopsCardExpired, _cardHolderLanguage)
+						Message.GetPINPadText(Message.PINPadMessageID.CardBlocked, _cardHolderLanguage)
 					});
                     PINPadBase.Sleep(2000);
 
