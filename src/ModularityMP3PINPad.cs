@@ -812,7 +812,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         PINPadBase.Sleep(2000);
 
                         // Fallback to EMV Contact
-                        if (!CardEntryPrompt(true, _configObj.Contactless.EnableContactless))
+                        if (!CardEntryPrompt(true, false))
                             return false;
                         StartPromptTimer(_configObj.Terminal.CardEntryTimeout);
                     }

@@ -45,16 +45,16 @@ namespace ModularityMP3.Tests
         }
 
         [Theory]
-        [InlineData(7)]  // second tap
-        [InlineData(11)] // collision
-        [InlineData(3)]  // contactless AID not supported
-        public void ContactlessErrorsPromptAgainThenRead(int lastError)
+        [InlineData(7, "tap", "CTLS_ICC")]  // second tap
+        [InlineData(11, "tap", "CTLS_ICC")] // collision
+        [InlineData(3, "insert", "CARD_INSERTED")] // contactless AID not supported: the card goes in
+        public void ContactlessErrorsPromptAgainThenRead(int lastError, string entry, string method)
         {
-            using (var session = PadSession.WithCard("'entry':'tap','lastError':" + lastError + ",'errorDevice':'contactless'"))
+            using (var session = PadSession.WithCard("'entry':'" + entry + "','lastError':" + lastError + ",'errorDevice':'contactless'"))
             {
                 Assert.True(session.Driver.GetSwipeOrInsert());
                 Assert.Equal(2, session.Pad.Methods.Count(m => m == "startTransaction"));
-                Assert.Equal(PadSession.Const("CTLS_ICC"), session.Tag(TagsObject.Element.CardEntryMethod));
+                Assert.Equal(PadSession.Const(method), session.Tag(TagsObject.Element.CardEntryMethod));
             }
         }
 
