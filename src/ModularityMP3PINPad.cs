@@ -105,7 +105,6 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 			_signatureCaptureSupported    = false;
 			_pinOperationsSupported       = false;
 			
-			_promptTimer = new System.Timers.Timer();
 			_promptTimer.Elapsed += new ElapsedEventHandler(PromptTimeoutEvent);
 			
 			foreach (PollingEvent obj in Enum.GetValues(typeof(PollingEvent)))
@@ -198,9 +197,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 				throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.DEVICE_NOT_OPEN));
 
             Mp3GetVersion();
-            var result = Mp3GetInfo();
-            
-            return result;
+            return Mp3GetInfo();
 		}
 
 		//--------------------------------------------------------------------------
@@ -317,7 +314,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     }
                 }
 
-                foreach (PaymentTransactionEngine.PTxCoreConfigCaKey caKey in _configObj.CAKeys)
+                foreach (PTxCoreConfigCaKey caKey in _configObj.CAKeys)
                 {
                     // Check if AID supported in configuration
                     if (_configObj.EMV.SupportedAIDs.FindIndex(
@@ -441,13 +438,13 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         case PollingEvent.PromptTimer:
                             StopPromptTimer();
                             Mp3ClearScreen();
-                            _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                            _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                             return PINPadEvent.Timeout;
 
                         case PollingEvent.CancelThreadEvent:
                             StopPromptTimer();
                             Mp3ClearScreen();
-                            _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                            _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                             return PINPadEvent.Clear;
                     }
                     // Timeout - Pool Status Register
@@ -522,12 +519,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 {
                         // Timeout
                     case PollingEvent.PromptTimer:
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                         return PINPadEvent.Timeout;
 
                         // Thread Cancelled
                     case PollingEvent.CancelThreadEvent:
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
                 // Timeout - Pool Status Register
@@ -641,7 +638,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         StopPromptTimer();
                         Mp3CancelTransaction();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                         return false;
 
                     // Thread Cancelled
@@ -649,7 +646,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         StopPromptTimer();
                         Mp3CancelTransaction();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }	
                 // Timeout - Pool Status Register
@@ -731,7 +728,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         StopPromptTimer();
                         Mp3CancelTransaction();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                         return false;
 
                     // Thread Cancelled
@@ -739,7 +736,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         StopPromptTimer();
                         Mp3CancelTransaction();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
                 // Timeout - Pool Status Register
@@ -969,7 +966,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 					Message.GetPINPadText(Message.PINPadMessageID.Credit, _cardHolderLanguage),
 					Message.GetPINPadText(Message.PINPadMessageID.Debit, _cardHolderLanguage)
 				}))
-                return result = PINPadEvent.Cancel;
+                return PINPadEvent.Cancel;
 
             StartPromptTimer(_configObj.Terminal.StandardEntryTimeout);
             while (true)
@@ -979,12 +976,12 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 {
                     // Timeout
                     case PollingEvent.PromptTimer:
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                         return PINPadEvent.Timeout;
 
                     // Thread Cancelled
                     case PollingEvent.CancelThreadEvent:
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
                 // Timeout - Pool Status Register
@@ -1146,7 +1143,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     "DF59"
                     });
 
-            bool result = Mp3GetTransactionData(new string[] { 
+            return Mp3GetTransactionData(new string[] { 
                     "4F",  // Application Identifier (AID) - card
                     "50",  // Application Label 
                     "57",  // Track2 Equivalent Data
@@ -1172,8 +1169,6 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     "9F33",// Terminal Capabilities
                     "9F42" // Application Currency Code
                     });
-
-            return result;
 		}
 		
 		//--------------------------------------------------------------------------
@@ -1868,7 +1863,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                                 if (codePage <= 0)
 								    codePage = 1;
                                     
-                                var encoding = System.Text.Encoding.GetEncoding("ISO-8859-" + codePage);
+                                var encoding = Encoding.GetEncoding("ISO-8859-" + codePage);
                                 var appLabel = encoding.GetString(B2Utilities.StringToHexArray(mp3Response.result[i]));
                                 _tagsObj.SetStringValue(tagId, appLabel);
                                 TriggerEventLog(EventLogArgs.Level.Debug, TagsObjectExtensions.TagLabel(tagId) + appLabel);
@@ -1900,11 +1895,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             var txnType = (PTxCore.TxnType)_tagsObj.GetIntValue(TagsObject.Element.TxnType);
             string txnTypeStr;
 
-            if (txnType == PaymentTransactionEngine.PTxCore.TxnType.CREDIT || 
-                txnType == PaymentTransactionEngine.PTxCore.TxnType.REFUNDED_SALE ||
-                txnType == PaymentTransactionEngine.PTxCore.TxnType.VOID_SALE ||
-                txnType == PaymentTransactionEngine.PTxCore.TxnType.VOID_REFUND ||
-                txnType == PaymentTransactionEngine.PTxCore.TxnType.VOID_CREDIT)
+            if (txnType == PTxCore.TxnType.CREDIT || 
+                txnType == PTxCore.TxnType.REFUNDED_SALE ||
+                txnType == PTxCore.TxnType.VOID_SALE ||
+                txnType == PTxCore.TxnType.VOID_REFUND ||
+                txnType == PTxCore.TxnType.VOID_CREDIT)
                 txnTypeStr = "20"; //Only Refund takes 20
             else
                 txnTypeStr = _tagsObj.GetIntValue(TagsObject.Element.TransactionType).ToString("X2");
@@ -2123,7 +2118,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     return PINPadEvent.Yes; // Same value as Enter
 
                 case "cancel":
-                    _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_CANCELLED);
+                    _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_CANCELLED);
                     return PINPadEvent.Clear; // General cancel value
             }
             return PINPadEvent.Cancel;
@@ -2224,7 +2219,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     return (PINPadEvent)(int.Parse(mp3Response.result) + (int)PINPadEvent.Credit);
 
                 case "cancel":
-                    _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_CANCELLED);
+                    _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_CANCELLED);
                     return PINPadEvent.Clear; // General cancel value
             }
             return PINPadEvent.Cancel;
@@ -2250,7 +2245,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 
             var mp3Request = new ModularityMP3JsonProtocol.SetLocaleRequest(++_mp3MessageId);
             mp3Request.@params = new List<string>();
-            if (language == PaymentTransactionEngine.PTxCore.Language.HEBREW)
+            if (language == PTxCore.Language.HEBREW)
                 mp3Request.@params.Add("he_IL");
             else
                 mp3Request.@params.Add("en_US");
@@ -2340,14 +2335,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                     case PollingEvent.PromptTimer:
                         StopPromptTimer();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)ENTRY_TIMEOUT);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, ENTRY_TIMEOUT);
                         return PINPadEvent.Timeout;
 
                     // Thread Cancelled
                     case PollingEvent.CancelThreadEvent:
                         StopPromptTimer();
                         Mp3ClearScreen();
-                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, (int)CARD_ENTRY_FAILURE);
+                        _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
                 // Timeout - Pool Status Register
