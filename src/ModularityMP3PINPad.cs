@@ -1481,8 +1481,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             if (mp3Response == null)
                 return String.Empty;
 
-            foreach (var key in mp3Response.result)
-                TriggerEventLog(EventLogArgs.Level.Debug, key.Key + ": " + key.Value);
+            foreach (var entry in mp3Response.result)
+                TriggerEventLog(EventLogArgs.Level.Debug, entry.Key + ": " + entry.Value);
 
             string version = mp3Response.result["major"] + "." + mp3Response.result["minor"];
             _tagsObj.SetStringValue(TagsObject.Element.BoardFirmwareVersion, version);
@@ -1502,8 +1502,8 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             if (mp3Response == null)
                 return String.Empty;
 
-            foreach (var key in mp3Response.result)
-                TriggerEventLog(EventLogArgs.Level.Debug, key.Key + ": " + key.Value);
+            foreach (var entry in mp3Response.result)
+                TriggerEventLog(EventLogArgs.Level.Debug, entry.Key + ": " + entry.Value);
 
             _driverProperties.Model = mp3Response.result["vendor"] + " " + mp3Response.result["model"];
             string serialNumber = mp3Response.result["serial"];
@@ -1689,7 +1689,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             mp3Request.@params = new List<List<ModularityMP3JsonProtocol.UpdateContactlessAIDRequest.UpdateContactlessAIDParams>>() {
                     new List<ModularityMP3JsonProtocol.UpdateContactlessAIDRequest.UpdateContactlessAIDParams>() { mp3Params } };
 
-            if (!Mp3SendMessage<ModularityMP3JsonProtocol.UpdateCAKeyRequest>(mp3Request, "updateContactlessAID Command"))
+            if (!Mp3SendMessage<ModularityMP3JsonProtocol.UpdateContactlessAIDRequest>(mp3Request, "updateContactlessAID Command"))
                 return false;
 
             var mp3Response = Mp3RecvMessage<ModularityMP3JsonProtocol.ResponseBase>(CommandResponseTimeOutValue, "updateContactlessAID Response");
@@ -1704,15 +1704,15 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             var mp3Request = new ModularityMP3JsonProtocol.SetTerminalParameterRequest(++_mp3MessageId);
             mp3Request.@params = new List<List<KeyValuePair<string, string>>>();
 			
-			var keyValuePair = new List<KeyValuePair<string, string>>();
+			var keyValuePairs = new List<KeyValuePair<string, string>>();
             
             foreach (var param in parameters)
             {
-                keyValuePair.Add(new KeyValuePair<string, string>(param.Key, param.Value));
+                keyValuePairs.Add(new KeyValuePair<string, string>(param.Key, param.Value));
                 TriggerEventLog(EventLogArgs.Level.Debug, param.Key + ": " + param.Value);
             }
 			
-			mp3Request.@params.Add(keyValuePair);
+			mp3Request.@params.Add(keyValuePairs);
 
             if (!Mp3SendMessage<ModularityMP3JsonProtocol.SetTerminalParameterRequest>(mp3Request, "setTerminalParameter Command"))
                 return false;
@@ -1729,16 +1729,16 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             var mp3Request = new ModularityMP3JsonProtocol.SetContactlessTerminalParameterRequest(++_mp3MessageId);
             mp3Request.@params = new List<List<Dictionary<string, string>>>();
 			
-			var dictionary = new List<Dictionary<string, string>>();
+			var dictionaries = new List<Dictionary<string, string>>();
 			
             foreach (var param in parameters)
 			{
-				dictionary.Add(
+				dictionaries.Add(
                     new Dictionary<string,string>() { { param.Key, param.Value }, { "type", cardBrand } }
                 ); 
 			}
 
-			mp3Request.@params.Add(dictionary);
+			mp3Request.@params.Add(dictionaries);
 				
             if (!Mp3SendMessage<ModularityMP3JsonProtocol.SetContactlessTerminalParameterRequest>(mp3Request, "setContactlessTerminalParameter Command"))
                 return false;
@@ -1853,9 +1853,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                                 (tagId == (int)TagsObject.Element.CurcyCodeAppPermitted))
                             {
                                 // BERTLV Format is one length byte, trim off the length byte
-                                var appLabel = mp3Response.result[i].Substring(1);
-                                _tagsObj.SetStringValue(tagId, appLabel);
-                                TriggerEventLog(EventLogArgs.Level.Debug, TagsObjectExtensions.TagLabel(tagId) + appLabel);
+                                var numericCode = mp3Response.result[i].Substring(1);
+                                _tagsObj.SetStringValue(tagId, numericCode);
+                                TriggerEventLog(EventLogArgs.Level.Debug, TagsObjectExtensions.TagLabel(tagId) + numericCode);
                             }
                             else if (tagId == (int)TagsObject.Element.EmvApplicationLabel)
                             {
@@ -1905,21 +1905,21 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 txnTypeStr = _tagsObj.GetIntValue(TagsObject.Element.TransactionType).ToString("X2");
 											
 			mp3Request.@params = new List<List<KeyValuePair<string, string>>>();
-			var keyValuePair = new List<KeyValuePair<string, string>>();
+			var keyValuePairs = new List<KeyValuePair<string, string>>();
 			
-			keyValuePair.Add(new KeyValuePair<string, string>("amount", amount));
+			keyValuePairs.Add(new KeyValuePair<string, string>("amount", amount));
 			
 			if (_tagsObj.GetIntValue(TagsObject.Element.CashbackAmount) > 0)
-				keyValuePair.Add(new KeyValuePair<string, string>("9F03", _tagsObj.GetStringValue(TagsObject.Element.CashbackAmount)));
+				keyValuePairs.Add(new KeyValuePair<string, string>("9F03", _tagsObj.GetStringValue(TagsObject.Element.CashbackAmount)));
 				
-			keyValuePair.Add(new KeyValuePair<string, string>("currencyCode", ((int)_configObj.Merchant.CurrencyCode).ToString()));
-			keyValuePair.Add(new KeyValuePair<string, string>("useMSR", enableMsr.ToString().ToLower()));
-			keyValuePair.Add(new KeyValuePair<string, string>("useContact", enableEmv.ToString().ToLower()));
-            keyValuePair.Add(new KeyValuePair<string, string>("useContactless", enableContactless.ToString().ToLower()));
-			keyValuePair.Add(new KeyValuePair<string, string>("5F36", LanguageUtils.GetCurrencyDecimalPlaces(_configObj.Merchant.CurrencyCode).ToString()));
-			keyValuePair.Add(new KeyValuePair<string, string>("9C", txnTypeStr));
+			keyValuePairs.Add(new KeyValuePair<string, string>("currencyCode", ((int)_configObj.Merchant.CurrencyCode).ToString()));
+			keyValuePairs.Add(new KeyValuePair<string, string>("useMSR", enableMsr.ToString().ToLower()));
+			keyValuePairs.Add(new KeyValuePair<string, string>("useContact", enableEmv.ToString().ToLower()));
+            keyValuePairs.Add(new KeyValuePair<string, string>("useContactless", enableContactless.ToString().ToLower()));
+			keyValuePairs.Add(new KeyValuePair<string, string>("5F36", LanguageUtils.GetCurrencyDecimalPlaces(_configObj.Merchant.CurrencyCode).ToString()));
+			keyValuePairs.Add(new KeyValuePair<string, string>("9C", txnTypeStr));
 			
-			mp3Request.@params.Add(keyValuePair);
+			mp3Request.@params.Add(keyValuePairs);
 
             foreach (var param in mp3Request.@params[0])
                 TriggerEventLog(EventLogArgs.Level.Debug, param.Key + ": " + param.Value);
@@ -1963,29 +1963,29 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             
             var mp3Request = new ModularityMP3JsonProtocol.EndTransactionRequest(++_mp3MessageId);
             mp3Request.@params = new List<List<KeyValuePair<string, string>>>();
-            var traceMessage = new List<KeyValuePair<string, string>>();
+            var keyValuePairs = new List<KeyValuePair<string, string>>();
             
             if (cancel == false)
             {
                 if (_tagsObj.GetIntValue(TagsObject.Element.AuthorizationResult) == 0)
                 {
-                    traceMessage.Add(new KeyValuePair<string, string>("onlineResponseFailure","true"));
+                    keyValuePairs.Add(new KeyValuePair<string, string>("onlineResponseFailure","true"));
                 }
                 else
                 {	
-                    traceMessage.Add(new KeyValuePair<string, string>("authorizationResponseCode", _tagsObj.GetStringValue(TagsObject.Element.AuthorizationResponseCode)));
-                    traceMessage.Add(new KeyValuePair<string, string>("issuerAuthenticationData", _tagsObj.GetStringValue(TagsObject.Element.IssuerAuthenticationData)));
+                    keyValuePairs.Add(new KeyValuePair<string, string>("authorizationResponseCode", _tagsObj.GetStringValue(TagsObject.Element.AuthorizationResponseCode)));
+                    keyValuePairs.Add(new KeyValuePair<string, string>("issuerAuthenticationData", _tagsObj.GetStringValue(TagsObject.Element.IssuerAuthenticationData)));
                     
                     var issuerScript1 = _tagsObj.GetStringValue(TagsObject.Element.IssuerScript1);
                     if (issuerScript1 != null && issuerScript1.Length > 0)
-                        traceMessage.Add(new KeyValuePair<string, string>("71", issuerScript1));
+                        keyValuePairs.Add(new KeyValuePair<string, string>("71", issuerScript1));
                     
                     var issuerScript2 = _tagsObj.GetStringValue(TagsObject.Element.IssuerScript2);
                     if (issuerScript2 != null && issuerScript2.Length > 0)
-                        traceMessage.Add(new KeyValuePair<string, string>("72", issuerScript2));
+                        keyValuePairs.Add(new KeyValuePair<string, string>("72", issuerScript2));
                 }
             }
-            mp3Request.@params.Add(traceMessage);
+            mp3Request.@params.Add(keyValuePairs);
 
             foreach (var param in mp3Request.@params[0])
                 TriggerEventLog(EventLogArgs.Level.Debug, param.Key + ": " + param.Value);
@@ -2026,20 +2026,20 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 return null;
 
             var mp3Result = new Dictionary<string, string>();
-            foreach (var key in mp3Response.result)
+            foreach (var statusItem in mp3Response.result)
             {
-                foreach (KeyValuePair<string, string> result in key)
+                foreach (KeyValuePair<string, string> entry in statusItem)
                 {
-                    mp3Result.Add(result.Key, result.Value);
-                    if (result.Key == "lastError")
+                    mp3Result.Add(entry.Key, entry.Value);
+                    if (entry.Key == "lastError")
                     {
-                        if (result.Value != "0")
-                            TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1} - {2}", result.Key, result.Value, (GetStatusInfo.ErrorCode)Convert.ToInt16(result.Value)), true);
+                        if (entry.Value != "0")
+                            TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1} - {2}", entry.Key, entry.Value, (GetStatusInfo.ErrorCode)Convert.ToInt16(entry.Value)), true);
                         else
-                            TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1} - {2}", result.Key, result.Value, (GetStatusInfo.ErrorCode)Convert.ToInt16(result.Value)));
+                            TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1} - {2}", entry.Key, entry.Value, (GetStatusInfo.ErrorCode)Convert.ToInt16(entry.Value)));
                     }
                     else
-                        TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1}", result.Key, result.Value));
+                        TriggerEventLog(EventLogArgs.Level.Debug, String.Format(CultureInfo.InvariantCulture, "{0}: {1}", entry.Key, entry.Value));
                 }
      
             }
@@ -2386,11 +2386,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             _internalPollingEvents[(int)PollingEvent.PromptTimer].Set();
         }
 	
-        private bool Mp3SendMessage<T>(object mp3Request, string traceMessage) where T : class
+        private bool Mp3SendMessage<T>(T mp3Request, string traceMessage) where T : ModularityMP3JsonProtocol.RequestBase
         {
             try
             {
-                TriggerEventLog(EventLogArgs.Level.Debug, "id: " + ((ModularityMP3JsonProtocol.RequestBase)mp3Request).id);
+                TriggerEventLog(EventLogArgs.Level.Debug, "id: " + mp3Request.id);
                 
                 var jsonMessageBytes = ModularityMP3JsonProtocol.ToJson(mp3Request);
                 List<byte> frameBytes = new List<byte>() { 0x02, (byte)(jsonMessageBytes.Length / 256), (byte)(jsonMessageBytes.Length % 256) };
@@ -2457,14 +2457,14 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         return default(T);  // null
                     }
 
-                    var jsonString = new byte[responseBytes.Length - 6];
-                    Array.Copy(responseBytes, 3, jsonString, 0, responseBytes.Length - 6);
+                    var jsonBytes = new byte[responseBytes.Length - 6];
+                    Array.Copy(responseBytes, 3, jsonBytes, 0, responseBytes.Length - 6);
 
                     //  Retrieve Generic Response
-                    T mp3GenericResponse = ModularityMP3JsonProtocol.FromJson<T>(jsonString);
-                    ModularityMP3JsonProtocol.ResponseBase mp3Response = ModularityMP3JsonProtocol.FromJson<ModularityMP3JsonProtocol.ResponseBase>(jsonString);
+                    T mp3GenericResponse = ModularityMP3JsonProtocol.FromJson<T>(jsonBytes);
+                    ModularityMP3JsonProtocol.ResponseBase mp3Response = ModularityMP3JsonProtocol.FromJson<ModularityMP3JsonProtocol.ResponseBase>(jsonBytes);
                     TriggerEventLog(EventLogArgs.Level.Debug, "id: " + mp3Response.id);
-                    if (mp3Response.jsonrpc != "2.0")
+                    if (mp3Response.jsonrpc != ModularityMP3JsonProtocol.jsonrpcVersion)
                     {
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_READ_ERROR);
                         TriggerEventLog(EventLogArgs.Level.Debug, "RecvMessage - Incorrect jsonrpc version", true);
