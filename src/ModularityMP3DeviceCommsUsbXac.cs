@@ -150,11 +150,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
             /// Driver control codes with functions 1 to 5, all buffered with any access; Open sends
             /// only the max-open and set-timeout codes.
             /// </summary>
-            private static uint IOCTL_XAC_RESET_DEVICE = Win32Kernel32Dll_NativeMethods.CTL_CODE(0x00000022, 0x00000001, 0x00000000, 0x00000000);
-            private static uint IOCTL_XAC_RESET_PIPE = Win32Kernel32Dll_NativeMethods.CTL_CODE(0x00000022, 0x00000002, 0x00000000, 0x00000000);
-            private static uint IOCTL_XAC_SET_TIMEOUT = Win32Kernel32Dll_NativeMethods.CTL_CODE(0x00000022, 0x00000003, 0x00000000, 0x00000000);
-            private static uint IOCTL_XAC_GET_STATUS = Win32Kernel32Dll_NativeMethods.CTL_CODE(0x00000022, 0x00000004, 0x00000000, 0x00000000);
-            private static uint IOCTL_XAC_MAX_OPEN = Win32Kernel32Dll_NativeMethods.CTL_CODE(0x00000022, 0x00000005, 0x00000000, 0x00000000);
+            private static uint IOCTL_XAC_RESET_DEVICE = Win32Kernel32Dll_NativeMethods.CTL_CODE(Win32Kernel32Dll_NativeMethods.FILE_DEVICE_UNKNOWN, 0x01, Win32Kernel32Dll_NativeMethods.METHOD_BUFFERED, Win32Kernel32Dll_NativeMethods.FILE_ANY_ACCESS);
+            private static uint IOCTL_XAC_RESET_PIPE = Win32Kernel32Dll_NativeMethods.CTL_CODE(Win32Kernel32Dll_NativeMethods.FILE_DEVICE_UNKNOWN, 0x02, Win32Kernel32Dll_NativeMethods.METHOD_BUFFERED, Win32Kernel32Dll_NativeMethods.FILE_ANY_ACCESS);
+            private static uint IOCTL_XAC_SET_TIMEOUT = Win32Kernel32Dll_NativeMethods.CTL_CODE(Win32Kernel32Dll_NativeMethods.FILE_DEVICE_UNKNOWN, 0x03, Win32Kernel32Dll_NativeMethods.METHOD_BUFFERED, Win32Kernel32Dll_NativeMethods.FILE_ANY_ACCESS);
+            private static uint IOCTL_XAC_GET_STATUS = Win32Kernel32Dll_NativeMethods.CTL_CODE(Win32Kernel32Dll_NativeMethods.FILE_DEVICE_UNKNOWN, 0x04, Win32Kernel32Dll_NativeMethods.METHOD_BUFFERED, Win32Kernel32Dll_NativeMethods.FILE_ANY_ACCESS);
+            private static uint IOCTL_XAC_MAX_OPEN = Win32Kernel32Dll_NativeMethods.CTL_CODE(Win32Kernel32Dll_NativeMethods.FILE_DEVICE_UNKNOWN, 0x05, Win32Kernel32Dll_NativeMethods.METHOD_BUFFERED, Win32Kernel32Dll_NativeMethods.FILE_ANY_ACCESS);
 
 
             #endregion
@@ -229,11 +229,9 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         ref requiredSize,
                         IntPtr.Zero);
 
-                IntPtr detailDataBuffer = IntPtr.Zero;
-
                 // requiredSize from the sizing call covers the cbSize field plus the
                 // null-terminated device path.
-                detailDataBuffer = Marshal.AllocHGlobal(requiredSize);
+                IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredSize);
                 // Writes the cbSize the native detail struct expects, not the buffer size: 4 bytes
                 // plus one character on 32-bit (6 for Unicode), 8 on 64-bit because of structure
                 // padding; the API rejects other values.
@@ -286,22 +284,19 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
 
                 // Set XAC to open count 2 , the count 1 is from CreateFile
 
-                UInt32 ioctlCode = IOCTL_XAC_MAX_OPEN;
-
                 // The driver takes a 4-byte little-endian int; sizeof(Int32) passes exactly those
                 // bytes and no output buffer is supplied.
                 byte[] inBuffer = BitConverter.GetBytes(2);
                 int bytesReturned;
-                bool okXAC2 = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
-                    ioctlCode, inBuffer, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
-                if (!okXAC2) { Close(); return okXAC2; }
+                success = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
+                    IOCTL_XAC_MAX_OPEN, inBuffer, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
+                if (!success) { Close(); return success; }
 
                 // Set read timeout to 300ms
-                ioctlCode = IOCTL_XAC_SET_TIMEOUT;
-                byte[] ctlCode2Buf = BitConverter.GetBytes(300);
-                okXAC2 = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
-                    ioctlCode, ctlCode2Buf, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
-                if (!okXAC2) { Close(); return okXAC2; }
+                byte[] timeoutBuffer = BitConverter.GetBytes(300);
+                success = Win32Kernel32Dll_NativeMethods.DeviceIoControl(_xacHandle,
+                    IOCTL_XAC_SET_TIMEOUT, timeoutBuffer, sizeof(Int32), null, 0, out bytesReturned, IntPtr.Zero);
+                if (!success) { Close(); return success; }
 
                 return true;
             }
@@ -435,7 +430,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 case (int)EventIndex.Exception:
                     StopReceiveTimer();
                     throw new GeneralErrorException(
-                        "DeviceCommsBluetooth Exception", _storedException);
+                        "ModularityMP3DeviceCommsUsbXac Exception (RECEIVE)", _storedException);
                 // WaitTimeout comes back when no event fires within GetSystemTimeoutValue(),
                 // independent of the caller's timeout.
                 case WaitHandle.WaitTimeout:
@@ -444,7 +439,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                 default:
                     StopReceiveTimer();
                     throw new GeneralErrorException(
-                        "DeviceCommsBluetooth Unhandled Condition");
+                        "ModularityMP3DeviceCommsUsbXac Unhandled Condition");
             }
         }
 
