@@ -447,7 +447,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                             _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                             return PINPadEvent.Clear;
                     }
-                    // Timeout - Pool Status Register
+                    // Timeout - Poll Status Register
                     GetStatusInfo status = Mp3GetStatus();
                     if (status == null)
                     {
@@ -527,7 +527,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -649,7 +649,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }	
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -739,7 +739,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -984,7 +984,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -1043,7 +1043,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -1216,7 +1216,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -1318,7 +1318,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -1399,7 +1399,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return false;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
@@ -2345,7 +2345,7 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers.Modularity
                         _tagsObj.SetIntValue(TagsObject.Element.CardEntryMode, CARD_ENTRY_FAILURE);
                         return PINPadEvent.Clear;
                 }
-                // Timeout - Pool Status Register
+                // Timeout - Poll Status Register
                 GetStatusInfo status = Mp3GetStatus();
                 if (status == null)
                 {
